@@ -820,7 +820,7 @@ namespace GarlaTro.Revolver.Schofield
             Vector3 ejectPos = chamberPos + (chamber.transform.forward * EjectOffset);
             
             // Use forceMultiplier to scale the ejection velocity
-            float scaledEjectSpeed = EjectSpeed * Mathf.Lerp(0.05f, 0.8f, forceMultiplier);
+            float scaledEjectSpeed = EjectSpeed * forceMultiplier;
             float finalVelocity = !chamber.IsSpent ? scaledEjectSpeed : (scaledEjectSpeed * 1.1f);
 
             chamber.EjectRound(ejectPos + randomScatter, (direction + randomScatter).normalized * finalVelocity, Vector3.right);
