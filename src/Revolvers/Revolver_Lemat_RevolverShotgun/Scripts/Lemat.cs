@@ -528,6 +528,7 @@ namespace GarlaTro.Revolver.Lemat
         {
             base.UpdateInteraction(hand);
             if (hand == null) return;
+            m_IsLatchHeldOpen = false;
 
             // Mode specific inputs
             if (hand.IsInStreamlinedMode)
