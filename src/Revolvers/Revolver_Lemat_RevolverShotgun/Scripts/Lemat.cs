@@ -1266,9 +1266,9 @@ namespace GarlaTro.Revolver.Lemat
 
         void FilterChambersForRoundType(FireArmRoundType roundType)
         {
+            if (!m_isFilteringChambers) m_savedRoundType = RoundType;
             m_isFilteringChambers = true;
             m_lastFilteredType = roundType;
-            m_savedRoundType = RoundType;
             RoundType = roundType;
 
             FChambers.Clear();
