@@ -52,7 +52,7 @@ public class CryErosionDriver : MonoBehaviour
     private void Apply( bool force )
     {
         float value = Mathf.Clamp01( Burn );
-        if( !force && Mathf.Approximately( value, _lastApplied ) ) return;
+        if( !force && value == _lastApplied ) return;
         _lastApplied = value;
 
         if( Renderers == null || Renderers.Length == 0 ) Renderers = GetComponentsInChildren<Renderer>( true );
