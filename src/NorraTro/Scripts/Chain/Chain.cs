@@ -314,7 +314,7 @@ public class Chain : FVRFireArm
 			Vector3 velLinearWorld = hand.OtherHand.Input.VelLinearWorld;
 			float num = Vector3.Distance(hand.OtherHand.PalmTransform.position, HammerFanDir.position);
 
-			if (num < 0.15f && Vector2.Angle(velLinearWorld, HammerFanDir.forward) < 60f && velLinearWorld.magnitude > 1f)
+			if (num < 0.15f && Vector3.Angle(velLinearWorld, HammerFanDir.forward) < 60f && velLinearWorld.magnitude > 1f)
 				CockHammer(10f);
 		}
 		
