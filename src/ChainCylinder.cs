@@ -142,7 +142,10 @@ namespace GarlaTro.Revolver.ConversionChain
             m_targetIndices = new int[NumChambers];
 
             for (int i = 0; i < NumChambers; ++i)
+            {
                 m_targetIndices[i] = i;
+                m_lerpProgress[i] = 1f;
+            }
 
             m_chainLinks = new ChainLink[NumChambers];
             for (int i = 0; i < NumChambers; i++)
