@@ -26,7 +26,11 @@ public struct Vector2
     public Vector2 normalized => magnitude > 1e-5f ? this / magnitude : zero;
 
     public static float Dot(Vector2 a, Vector2 b) => a.x * b.x + a.y * b.y;
-    public static float Angle(Vector2 from, Vector2 to) => Vector3.Angle(from, to);
+    public static float Angle(Vector2 from, Vector2 to)
+    {
+        double d = Math.Sqrt(from.sqrMagnitude * to.sqrMagnitude);
+        return d < 1e-15 ? 0f : (float)(Math.Acos(Math.Max(-1.0, Math.Min(1.0, Dot(from, to) / d))) * 180.0 / Math.PI);
+    }
 
     public static Vector2 operator +(Vector2 a, Vector2 b) => new Vector2(a.x + b.x, a.y + b.y);
     public static Vector2 operator -(Vector2 a, Vector2 b) => new Vector2(a.x - b.x, a.y - b.y);
@@ -34,8 +38,6 @@ public struct Vector2
     public static Vector2 operator /(Vector2 a, float d) => new Vector2(a.x / d, a.y / d);
     public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
     public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
-    public static implicit operator Vector2(Vector3 v) => new Vector2(v.x, v.y);
-    public static implicit operator Vector3(Vector2 v) => new Vector3(v.x, v.y, 0f);
 
     public override bool Equals(object other) => other is Vector2 v && this == v;
     public override int GetHashCode() => x.GetHashCode() ^ (y.GetHashCode() << 2);
@@ -390,7 +392,6 @@ public static class Mathf
     public static float InverseLerp(float a, float b, float value) => a != b ? Clamp01((value - a) / (b - a)) : 0f;
     public static float Repeat(float t, float length) => Clamp(t - Floor(t / length) * length, 0f, length);
     public static float LerpAngle(float a, float b, float t) => a + DeltaAngle(a, b) * Clamp01(t);
-    public static bool Approximately(float a, float b) => Abs(b - a) < Max(1E-06f * Max(Abs(a), Abs(b)), Epsilon * 8f);
 
     public static float DeltaAngle(float current, float target)
     {
