@@ -279,7 +279,6 @@ public sealed class MaterialPropertyBlock
 {
     internal readonly Dictionary<int, float> m_floats = new Dictionary<int, float>();
 
-    public bool isEmpty => m_floats.Count == 0;
 
     public void Clear() => m_floats.Clear();
     public void SetFloat(int nameID, float value) => m_floats[nameID] = value;

@@ -20,7 +20,6 @@ public static class Time
     // Inside FixedUpdate these read the fixed clock and step, as in Unity.
     public static float time => (float)(s_inFixedStep ? s_fixedTime : s_time);
     public static float deltaTime => s_inFixedStep ? s_fixedDeltaTime : s_deltaTime;
-    public static int frameCount => s_frameCount;
     public static float fixedDeltaTime { get => s_fixedDeltaTime; set => s_fixedDeltaTime = Math.Max(0.0001f, value); }
 }
 

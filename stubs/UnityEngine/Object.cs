@@ -76,7 +76,6 @@ public sealed class GameObject : Object
     public Transform transform => m_transform;
     public int layer { get; set; }
     public string tag { get; set; } = "Untagged";
-    public bool CompareTag(string tag) => this.tag == tag;
     public bool activeSelf => m_activeSelf;
     public bool activeInHierarchy => !m_destroyed && m_activeSelf && (m_transform.m_parent == null || m_transform.m_parent.m_gameObject.activeInHierarchy);
 
@@ -335,8 +334,6 @@ public class MonoBehaviour : Behaviour
         return EngineLoop.StartCoroutine(this, routine);
     }
 
-    public void StopCoroutine(Coroutine routine) => EngineLoop.StopCoroutines(this, routine);
-    public void StopAllCoroutines() => EngineLoop.StopCoroutines(this, null);
 }
 
 public class Transform : Component
@@ -380,8 +377,6 @@ public class Transform : Component
 
     public Transform parent { get => m_parent; set => SetParent(value, true); }
     public Transform root => m_parent == null ? this : m_parent.root;
-    public int childCount => m_children.Count;
-    public Transform GetChild(int index) => m_children[index];
 
     // True for itself and anything under parent.
     public bool IsChildOf(Transform parent) => ReferenceEquals(this, parent) || (m_parent != null && m_parent.IsChildOf(parent));

@@ -81,7 +81,6 @@ public class Collision
 
 public static class Physics
 {
-    public const int IgnoreRaycastLayer = 4;
     public const int DefaultRaycastLayers = -5;
     public const int AllLayers = -1;
 
@@ -299,7 +298,6 @@ public class Rigidbody : Component
             : mode == ForceMode.Impulse ? amount / m : amount;
     }
 
-    public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force) => velocity += Change(force, mode);
     public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => angularVelocity += Change(torque, mode);
     public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
 }
@@ -322,7 +320,6 @@ public struct JointMotor
 {
     public float targetVelocity;
     public float force;
-    public bool freeSpin;
 }
 
 public class Joint : Component
