@@ -14,12 +14,6 @@ namespace NorraTro.Tests
         private static readonly Vector2 Down = new Vector2(0f, -1f), Left = new Vector2(-1f, 0f), Right = new Vector2(1f, 0f), Up = new Vector2(0f, 1f);
 
         // Records every copy of a round prefab: the loose rounds.
-        private sealed class Spawned : MonoBehaviour
-        {
-            public static readonly List<FVRFireArmRound> Rounds = new List<FVRFireArmRound>();
-            private void Awake() { if (name.EndsWith("(Clone)")) Rounds.Add(GetComponent<FVRFireArmRound>()); }
-        }
-
         private Chain m_gun;
         private ChainCylinder m_cyl;
         private ChainBarrelGrip m_grip;
@@ -27,7 +21,6 @@ namespace NorraTro.Tests
 
         public ChainTests()
         {
-            Spawned.Rounds.Clear();
             UnityEngine.Random.InitState(11); // the links' jitter
         }
 
@@ -85,7 +78,6 @@ namespace NorraTro.Tests
         private static FVRFireArmRound Round(bool spent = false)
         {
             FVRFireArmRound round = RoundPrefab(FireArmRoundType.None);
-            round.gameObject.AddComponent<Spawned>();
             if (spent) round.Fire();
             return round;
         }

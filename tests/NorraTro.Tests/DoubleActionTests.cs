@@ -69,16 +69,10 @@ namespace NorraTro.Tests
             return Quaternion.Angle(m_gun.Cylinder.transform.localRotation, m_gun.Cylinder.GetLocalRotationFromCylinder(chamber));
         }
 
-        /// <summary>Spent loose rounds released near the gun (rigidbodies stay where they are let go).</summary>
+        /// <summary>Spent loose rounds the gun has let go.</summary>
         private static int LooseSpentRounds()
         {
-            var found = new HashSet<FVRFireArmRound>();
-            foreach (Collider c in Physics.OverlapBox(Vector3.zero, Vector3.one, Quaternion.identity, ~0, QueryTriggerInteraction.Collide))
-            {
-                FVRFireArmRound round = c.GetComponent<FVRFireArmRound>();
-                if (round != null && round.IsSpent) found.Add(round);
-            }
-            return found.Count;
+            return Spawned.Rounds.FindAll(round => round.IsSpent).Count;
         }
 
         [Fact]

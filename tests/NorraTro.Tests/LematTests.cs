@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using FistVR;
 using GarlaTro.Revolver.Lemat;
 using UnityEngine;
@@ -12,12 +11,6 @@ namespace NorraTro.Tests
         const FireArmRoundType S = (FireArmRoundType)21;
 
         // Counts the loose rounds the gun lets go (copies of a round prefab carrying it wake up).
-        class Loose : MonoBehaviour
-        {
-            public static readonly List<FVRFireArmRound> All = new List<FVRFireArmRound>();
-            void Awake() { All.Add(GetComponent<FVRFireArmRound>()); }
-        }
-
         Lemat gun;
         LematForegrip grip;
         GameObject barrel;
@@ -73,9 +66,6 @@ namespace NorraTro.Tests
 
             round = RoundPrefab(R);
             shell = RoundPrefab(S);
-            round.gameObject.AddComponent<Loose>();
-            shell.gameObject.AddComponent<Loose>();
-            Loose.All.Clear();
 
             root.SetActive(true);
             Hand.Grab(gun);
@@ -124,7 +114,7 @@ namespace NorraTro.Tests
             Trigger(Hand);
             Seconds(0.2f);
             Assert.False(Ch(0).IsFull);
-            Assert.False(Assert.Single(Loose.All).IsSpent);
+            Assert.False(Assert.Single(Spawned.Rounds).IsSpent);
 
             // Advanced to the fired chamber; muzzle up, its case slides out under gravity.
             Touchpad(Hand, Right);
@@ -132,8 +122,8 @@ namespace NorraTro.Tests
             gun.transform.rotation = Quaternion.Euler(-90f, 0f, 0f);
             Seconds(0.5f);
             Assert.False(Ch(1).IsFull);
-            Assert.Equal(2, Loose.All.Count);
-            Assert.True(Loose.All[1].IsSpent);
+            Assert.Equal(2, Spawned.Rounds.Count);
+            Assert.True(Spawned.Rounds[1].IsSpent);
         }
 
         [Fact]
@@ -178,7 +168,7 @@ namespace NorraTro.Tests
             Assert.True(gun.ShotgunChamber.IsFull);
             TurnBarrel(35f);
             Assert.False(gun.ShotgunChamber.IsFull);
-            Assert.True(Assert.Single(Loose.All).IsSpent);
+            Assert.True(Assert.Single(Spawned.Rounds).IsSpent);
 
             HoldLatch(Hand, false);
             Assert.True(gun.m_isShotgunOpen);

@@ -124,13 +124,7 @@ namespace NorraTro.Tests
 
         private static List<FVRFireArmRound> LooseRounds()
         {
-            var list = new List<FVRFireArmRound>();
-            foreach (Collider c in Physics.OverlapBox(Vector3.zero, Vector3.one))
-            {
-                FVRFireArmRound round = c.GetComponent<FVRFireArmRound>();
-                if (round != null) list.Add(round);
-            }
-            return list;
+            return Spawned.Rounds;
         }
 
         [Fact]

@@ -1,4 +1,3 @@
-using System.Collections.Generic;
 using FistVR;
 using GarlaTro.Revolver.SingleAction;
 using UnityEngine;
@@ -9,13 +8,6 @@ namespace NorraTro.Tests
     public class SingleActionTests : World
     {
         /// <summary>Records every loose round that wakes (the prefab's clones included).</summary>
-        public class RoundSpy : MonoBehaviour
-        {
-            public static readonly List<FVRFireArmRound> Woken = new List<FVRFireArmRound>();
-
-            private void Awake() { Woken.Add(GetComponent<FVRFireArmRound>()); }
-        }
-
         private SingleActionRevolverCylinder m_cyl;
         private FVRFireArmRound m_round;
         private BoxCollider m_frame;
@@ -44,15 +36,13 @@ namespace NorraTro.Tests
             }
             root.SetActive(true);
             m_round = RoundPrefab(FireArmRoundType.None);
-            m_round.gameObject.AddComponent<RoundSpy>();
             Load(m_cyl.Chambers, m_round, spent);
-            RoundSpy.Woken.Clear();
             return gun;
         }
 
         private FVRFireArmChamber Ch(int i) { return m_cyl.Chambers[i]; }
 
-        private static FVRFireArmRound Released() { return Assert.Single(RoundSpy.Woken); }
+        private static FVRFireArmRound Released() { return Assert.Single(Spawned.Rounds); }
 
         [Theory]
         [InlineData(false, 5)]
@@ -103,7 +93,7 @@ namespace NorraTro.Tests
             gun.AdvanceCylinder(); // the live round's chamber comes to the gate
             Frames(20);
             Assert.True(Ch(0).IsFull);
-            Assert.Single(RoundSpy.Woken);
+            Assert.Single(Spawned.Rounds);
         }
 
         [Fact]
@@ -241,7 +231,7 @@ namespace NorraTro.Tests
             Assert.True(Ch(5).IsSpent);
             Assert.Same(m_round, Ch(5).GetRound());
             Assert.NotNull(Ch(5).ProxyMesh.sharedMesh);
-            Assert.Empty(RoundSpy.Woken);
+            Assert.Empty(Spawned.Rounds);
         }
     }
 }

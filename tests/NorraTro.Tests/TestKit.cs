@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using FistVR;
 using UnityEngine;
@@ -37,6 +38,7 @@ namespace NorraTro.Tests
             GM.CurrentMovementManager = new FVRMovementManager { Hands = new[] { OtherHand, Hand } };
             GM.CurrentPlayerBody = new FVRPlayerBody();
             GM.CurrentSceneSettings = new FVRSceneSettings();
+            Spawned.Rounds.Clear();
         }
 
         public void Dispose()
@@ -103,6 +105,14 @@ namespace NorraTro.Tests
             Frames();
         }
 
+        /// <summary>Added to a round prefab, records every copy of it that wakes: the loose rounds a gun lets go.</summary>
+        protected sealed class Spawned : MonoBehaviour
+        {
+            public static readonly List<FVRFireArmRound> Rounds = new List<FVRFireArmRound>();
+
+            private void Awake() { if (name.EndsWith("(Clone)")) Rounds.Add(GetComponent<FVRFireArmRound>()); }
+        }
+
         // ---- Prefab parts ----
 
         protected static GameObject Make(string name, Transform parent = null)
@@ -128,7 +138,7 @@ namespace NorraTro.Tests
             go.AddComponent<MeshRenderer>();
         }
 
-        /// <summary>A loose round, as the ammo prefabs are: mesh, collider and rigidbody, 4 cm long along Z.</summary>
+        /// <summary>A loose round, as the ammo prefabs are: mesh, collider and rigidbody, 4 cm long along Z; its copies are recorded in Spawned.</summary>
         protected static FVRFireArmRound RoundPrefab(FireArmRoundType type, FireArmRoundClass roundClass = (FireArmRoundClass)0)
         {
             GameObject go = Make("Round_" + (int)type);
@@ -139,6 +149,7 @@ namespace NorraTro.Tests
             var round = go.AddComponent<FVRFireArmRound>();
             round.RoundType = type;
             round.RoundClass = roundClass;
+            go.AddComponent<Spawned>();
             return round;
         }
 
