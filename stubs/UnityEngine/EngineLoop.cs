@@ -142,7 +142,7 @@ public static class EngineLoop
                     }
                     if (c is MonoBehaviour mb)
                     {
-                        StopCoroutines(mb, null);
+                        StopCoroutines(mb);
                     }
                 }
             }
@@ -218,7 +218,7 @@ public static class EngineLoop
             if (c is MonoBehaviour mb)
             {
                 CancelInvokes(mb, null);
-                StopCoroutines(mb, null);
+                StopCoroutines(mb);
             }
         }
         objects.ForEach(g => s_objects.Remove(g));
@@ -256,9 +256,9 @@ public static class EngineLoop
         return co;
     }
 
-    internal static void StopCoroutines(MonoBehaviour owner, Coroutine only)
+    internal static void StopCoroutines(MonoBehaviour owner)
     {
-        foreach (Coroutine c in s_coroutines.FindAll(c => ReferenceEquals(c.m_owner, owner) && (only == null || ReferenceEquals(c, only))))
+        foreach (Coroutine c in s_coroutines.FindAll(c => ReferenceEquals(c.m_owner, owner)))
         {
             c.m_done = true;
             s_coroutines.Remove(c);
