@@ -45,6 +45,8 @@ namespace NorraTro.Tests
             gun.ShotgunMuzzle = Part(barrel.transform, "ShotgunMuzzle");
             gun.EjectOffset = -0.06f;
             gun.EjectSpeed = -2.5f;
+            gun.ShotgunEjectOffset = -0.05f;
+            gun.ShotgunEjectSpeed = -3f;
             gun.ShotgunRecoilProfile = new FVRFireArmRecoilProfile { name = "ShotgunRecoil" };
 
             grip = Make("Foregrip", barrel.transform).AddComponent<LematForegrip>();
@@ -168,7 +170,11 @@ namespace NorraTro.Tests
             Assert.True(gun.ShotgunChamber.IsFull);
             TurnBarrel(35f);
             Assert.False(gun.ShotgunChamber.IsFull);
-            Assert.True(Assert.Single(Spawned.Rounds).IsSpent);
+            FVRFireArmRound popped = Assert.Single(Spawned.Rounds);
+            Assert.True(popped.IsSpent);
+            Transform ch = gun.ShotgunChamber.transform; // thrown by the Shotgun Ejection fields
+            Assert.True(Vector3.Distance(ch.position + ch.forward * -0.05f, popped.transform.position) < 1e-5f);
+            Assert.True(Vector3.Distance(ch.forward * -3f, popped.GetComponent<Rigidbody>().velocity) < 1e-4f);
 
             HoldLatch(Hand, false);
             Assert.True(gun.m_isShotgunOpen);

@@ -216,6 +216,11 @@ namespace NorraTro.Tests
             Assert.Equal(2f, m_gun.Hinge.spring.spring);
             Assert.Equal(0.5f, m_gun.Hinge.spring.damper);
             Assert.Equal(0f, m_gun.Hinge.spring.targetPosition);
+
+            // Let go with its latch still pressed: the break closes when swung shut.
+            Swing(30f, 3f, 5f);
+            Frames();
+            Assert.False(m_gun.IsBreakOpen);
         }
 
         [Fact]

@@ -154,12 +154,15 @@ namespace NorraTro.Tests
             var gun = Saa<SingleActionCylinderAxis>();
             gun.cylinderRotationAxis = axis;
             Vector3 about = new Vector3(x, y, z);
+            Hand.Grab(gun);
 
             gun.CustomCockHammer(1f);
+            Frames(); // held: the base writes the cylinder each frame
             Assert.Equal(1, gun.CurChamber);
             Assert.True(Quaternion.Angle(Quaternion.AngleAxis(60f, about), m_cyl.transform.localRotation) < 0.01f);
 
             gun.SetChamberAndRotate(4);
+            Frames();
             Assert.Equal(4, gun.CurChamber);
             Assert.True(Quaternion.Angle(Quaternion.AngleAxis(240f, about), m_cyl.transform.localRotation) < 0.01f);
         }

@@ -1088,8 +1088,8 @@ namespace GarlaTro.Revolver.Lemat
         {
             PlayAudioEvent((FirearmAudioEventType)21);
             chamber.EjectRound(
-                chamber.transform.position + chamber.transform.forward * EjectOffset,
-                chamber.transform.forward * EjectSpeed,
+                chamber.transform.position + chamber.transform.forward * ShotgunEjectOffset,
+                chamber.transform.forward * ShotgunEjectSpeed,
                 Vector3.right,
                 false
             );

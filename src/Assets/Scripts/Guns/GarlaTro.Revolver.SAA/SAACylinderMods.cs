@@ -62,6 +62,16 @@ namespace GarlaTro.Revolver.SingleAction
         }
 
         /// <summary>
+        /// Reapply our axis after the base class has written the cylinder rotation
+        /// </summary>
+        /// <param name="hand"></param>
+        public override void UpdateInteraction(FVRViveHand hand)
+        {
+            base.UpdateInteraction(hand);
+            AdjustCylinderRotation(CurChamber);
+        }
+
+        /// <summary>
         /// Alter hammer cock to run our AdjustCylinderRotation
         /// </summary>
         /// <param name="speed"></param>

@@ -140,6 +140,8 @@ namespace GarlaTro.Revolver.Schofield
 
         public override void EndInteraction(FVRViveHand hand)
         {
+            Wep.foregripLatch = false;
+
             if (Hinge != null)
             {
                 JointSpring spring = Hinge.spring;
