@@ -13,7 +13,6 @@ namespace NorraTro.Tests
         private const int N = 10;
         private static readonly Vector2 Down = new Vector2(0f, -1f), Left = new Vector2(-1f, 0f), Right = new Vector2(1f, 0f), Up = new Vector2(0f, 1f);
 
-        // Records every copy of a round prefab: the loose rounds.
         private Chain m_gun;
         private ChainCylinder m_cyl;
         private ChainBarrelGrip m_grip;

@@ -10,7 +10,6 @@ namespace NorraTro.Tests
         const FireArmRoundType R = (FireArmRoundType)3;
         const FireArmRoundType S = (FireArmRoundType)21;
 
-        // Counts the loose rounds the gun lets go (copies of a round prefab carrying it wake up).
         Lemat gun;
         LematForegrip grip;
         GameObject barrel;

@@ -122,11 +122,6 @@ namespace NorraTro.Tests
             Frames();
         }
 
-        private static List<FVRFireArmRound> LooseRounds()
-        {
-            return Spawned.Rounds;
-        }
-
         [Fact]
         public void F1_CockFireClickFanAndSpin()
         {
@@ -183,7 +178,7 @@ namespace NorraTro.Tests
             Hand.Input.TouchpadPressed = true;
             Swing(0f, 65f, 5f);
             Hand.Input.TouchpadPressed = false;
-            Assert.Equal(6, LooseRounds().Count);
+            Assert.Equal(6, Spawned.Rounds.Count);
             Assert.All(m_cylinder.Chambers, c => Assert.False(c.IsFull));
 
             Swing(65f, 3f, 5f);
@@ -302,7 +297,7 @@ namespace NorraTro.Tests
             Swing(10f, 65f, degPerStep);
             Assert.Equal(1, Logged("PlayAudioEvent BreachOpen"));
 
-            List<FVRFireArmRound> rounds = LooseRounds();
+            List<FVRFireArmRound> rounds = Spawned.Rounds;
             Assert.Equal(force > 0f ? 6 : 0, rounds.Count);
             Assert.All(m_cylinder.Chambers, c => Assert.Equal(force == 0f, c.IsFull));
             foreach (FVRFireArmRound round in rounds)

@@ -7,7 +7,6 @@ namespace NorraTro.Tests
 {
     public class SingleActionTests : World
     {
-        /// <summary>Records every loose round that wakes (the prefab's clones included).</summary>
         private SingleActionRevolverCylinder m_cyl;
         private FVRFireArmRound m_round;
         private BoxCollider m_frame;
