@@ -276,7 +276,7 @@ namespace GarlaTro.Revolver.DoubleAction
             {
                 if (!m_isStateToggled)
                 {
-                    if (hand.Input.TouchpadPressed && !hand.IsInStreamlinedMode && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.up) < 45f)
+                    if (CanSpin && hand.Input.TouchpadPressed && !hand.IsInStreamlinedMode && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.up) < 45f)
                     {
                         m_isSpinning = true;
                     }

@@ -156,6 +156,11 @@ namespace NorraTro.Tests
             Hand.Input.TouchpadPressed = false;
             Seconds(1f);
             Assert.True(Quaternion.Angle(m_gun.PoseSpinHolder.localRotation, Quaternion.identity) < 0.5f);
+
+            m_gun.CanSpin = false;
+            Hand.Input.TouchpadPressed = true;
+            Seconds(0.2f);
+            Assert.True(Quaternion.Angle(m_gun.PoseSpinHolder.localRotation, Quaternion.identity) < 0.5f);
         }
 
         [Fact]

@@ -162,6 +162,19 @@ namespace NorraTro.Tests
             Assert.False(m_chambers[2].IsFull);
         }
 
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void TouchpadUpSpinsOnlyWhenItCanSpin(bool canSpin)
+        {
+            Gun(g => g.CanSpin = canSpin);
+            Hand.Input.VelLinearLocal = Vector3.up * 2f;
+            Hand.Input.TouchpadAxes = new Vector2(0f, 1f);
+            Hand.Input.TouchpadPressed = true;
+            Seconds(0.2f);
+            Assert.Equal(canSpin, Quaternion.Angle(m_gun.PoseSpinHolder.localRotation, Quaternion.identity) > 10f);
+        }
+
         [Fact]
         public void D1_FiringRecockRunsTheRecockingPieceAndTheCylinderTranslatesWithTheTrigger()
         {

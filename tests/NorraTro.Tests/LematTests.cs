@@ -183,6 +183,12 @@ namespace NorraTro.Tests
             Assert.Null(barrel.GetComponent<Rigidbody>());
             Assert.Same(gun.transform, barrel.transform.parent);
             Assert.Equal(1, Logged("PlayAudioEvent StockClosed"));
+
+            HoldLatch(Hand, true); // settling a little below zero closes it too
+            TurnBarrel(20f);
+            HoldLatch(Hand, false);
+            TurnBarrel(-0.5f);
+            Assert.False(gun.m_isShotgunOpen);
         }
 
         [Fact]

@@ -188,6 +188,11 @@ namespace NorraTro.Tests
             Assert.Null(m_barrel.GetComponent<HingeJoint>());
             Assert.Null(m_barrel.GetComponent<Rigidbody>());
             Assert.All(m_cylinder.Chambers, c => Assert.False(c.IsAccessible));
+
+            Open(20f); // shut in one step, settling a little below zero: it closes too
+            Swing(20f, -0.5f, 30f);
+            Frames();
+            Assert.False(m_gun.IsBreakOpen);
         }
 
         [Fact]
@@ -305,6 +310,25 @@ namespace NorraTro.Tests
                 float expected = 4f * force * (round.IsSpent ? 1.1f : 1f);
                 Assert.Equal(expected, round.GetComponent<Rigidbody>().velocity.magnitude, 3);
             }
+        }
+
+        // Swung at 250 deg/s with the foregrip's hand 10 cm from the hinge at 0.3 m/s: 172 deg/s counts.
+        [Fact]
+        public void ForegripHandSpeedCountsInDegreesPerSecondAboutTheHinge()
+        {
+            Build();
+            LoadAll();
+            OtherHand.Grab(m_grip);
+            OtherHand.Input.Pos = m_barrel.transform.position + new Vector3(0f, -0.1f, 0f);
+            OtherHand.Input.VelLinearWorld = new Vector3(0f, 0f, 0.3f);
+            OtherHand.Input.TouchpadAxes = Up;
+            OtherHand.Input.TouchpadPressed = true;
+            Frames(2);
+            Swing(0f, 65f, 5f);
+
+            Assert.Equal(6, Spawned.Rounds.Count);
+            float force = 0.2f + 0.4f * (0.3f / 0.1f * Mathf.Rad2Deg - 100f) / 200f;
+            Assert.All(Spawned.Rounds, r => Assert.Equal(4f * force, r.GetComponent<Rigidbody>().velocity.magnitude, 3));
         }
 
         [Fact]

@@ -183,6 +183,21 @@ namespace NorraTro.Tests
             Assert.Equal(stroke == 0.15f ? 1 : 0, Logged("Warning: CylinderSlideEjector: measured stroke"));
         }
 
+        [Fact]
+        public void Stroke_LeavesOutAnEarlierRoundStillSlidingOut()
+        {
+            var gun = Saa<SingleActionRevolverModded>();
+            gun.ToggleState();
+            Hand.Grab(gun);
+            Trigger(Hand); // the first round is part way out
+            gun.AdvanceCylinder();
+            Trigger(Hand);
+            Frames(5);
+            // Both travel the cylinder mesh's stroke: 2 cm round + 2 cm to its rear edge + clearance.
+            Assert.Equal(2, Spawned.Rounds.Count);
+            Assert.All(Spawned.Rounds, r => Assert.Equal(-(0.043f + 0.02f), r.transform.position.z, 4));
+        }
+
         [Theory]
         [InlineData(true)]
         [InlineData(false)]

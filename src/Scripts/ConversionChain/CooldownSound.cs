@@ -34,6 +34,7 @@ public class CooldownSound : MonoBehaviour
         if (weapon == null)
         {
             Debug.LogError("CooldownSound: Weapon reference is missing. Attach this script to a ClosedBoltWeapon.");
+            enabled = false; // nothing to listen to
         }
         else
         {

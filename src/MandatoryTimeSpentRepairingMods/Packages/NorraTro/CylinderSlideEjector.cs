@@ -434,6 +434,7 @@ namespace GarlaTro.Revolver
                 if (filters[i].sharedMesh == null) continue;
                 if (!IsVisible(filters[i].GetComponent<Renderer>())) continue;
                 if (IsUnderChamber(chambers, filters[i].transform)) continue;
+                if (filters[i].name == "EjectingRoundProxy") continue; // a round still sliding out
                 ProjectBounds(filters[i].sharedMesh.bounds, filters[i].transform.localToWorldMatrix,
                     origin, dir, ref gMin, ref gMax);
                 any = true;

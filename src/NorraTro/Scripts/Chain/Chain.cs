@@ -226,7 +226,7 @@ public class Chain : FVRFireArm
 	{
 		if (!m_isStateToggled)
 		{
-			if (hand.Input.TouchpadPressed && !hand.IsInStreamlinedMode && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.up) < 45f)
+			if (CanSpin && hand.Input.TouchpadPressed && !hand.IsInStreamlinedMode && Vector2.Angle(hand.Input.TouchpadAxes, Vector2.up) < 45f)
 			{
 				m_isSpinning = true;
 			}
@@ -263,7 +263,7 @@ public class Chain : FVRFireArm
 				if (hand.Input.BYButtonDown && StateToggles)
 				{
 					ToggleState();
-					PlayAudioEvent(FirearmAudioEventType.BreachOpen, 1f);
+					PlayAudioEvent(FirearmAudioEventType.BreachClose, 1f);
 				}
 			}
 			else if (hand.Input.TouchpadDown)

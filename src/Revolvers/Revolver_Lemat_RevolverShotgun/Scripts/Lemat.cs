@@ -640,7 +640,7 @@ namespace GarlaTro.Revolver.Lemat
             else
             {
                 if (hinge != null)
-                    if (hinge.transform.localEulerAngles.x <= 1f)
+                    if (Mathf.DeltaAngle(0f, hinge.transform.localEulerAngles.x) <= 1f)
                         BreakClose();
             }
         }
@@ -945,14 +945,14 @@ namespace GarlaTro.Revolver.Lemat
                 CurrentMode = FireMode.Shotgun;
                 Hammer_Rot_Uncocked = Hammer_Rot_Uncocked_Shotgun;
                 Hammer_Rot_Cocked = Hammer_Rot_Cocked_Shotgun;
-                RoundType = ShotgunRoundType;
+                RoundType = m_savedRoundType = ShotgunRoundType;
             }
             else
             {
                 CurrentMode = FireMode.Revolver;
                 Hammer_Rot_Uncocked = Hammer_Rot_Uncocked_Revolver;
                 Hammer_Rot_Cocked = Hammer_Rot_Cocked_Revolver;
-                RoundType = m_originalRoundType;
+                RoundType = m_savedRoundType = m_originalRoundType;
             }
 
             m_TargetSelectorRotation = (CurrentMode == FireMode.Revolver) ? RevolverPinRotation : ShotgunPinRotation;
@@ -1207,7 +1207,7 @@ namespace GarlaTro.Revolver.Lemat
             m_isShotgunOpen = true;
             SetIsExternallyUnlatched(true);
             if (CurrentMode == FireMode.Revolver)
-                RoundType = ShotgunRoundType;
+                RoundType = m_savedRoundType = ShotgunRoundType;
 
             SeparateBarrel();
 
@@ -1224,7 +1224,7 @@ namespace GarlaTro.Revolver.Lemat
             SetIsExternallyUnlatched(false);
 
             if (CurrentMode == FireMode.Revolver)
-                RoundType = m_originalRoundType;
+                RoundType = m_savedRoundType = m_originalRoundType;
 
             WeldBarrel();
             PlayAudioEvent((FirearmAudioEventType)18);

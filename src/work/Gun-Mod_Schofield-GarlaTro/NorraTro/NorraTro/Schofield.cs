@@ -433,7 +433,7 @@ namespace GarlaTro.Revolver.Schofield
 
             if (m_isBreakOpen && Hinge != null)
             {
-                if (Mathf.Abs(Hinge.transform.localEulerAngles.x ) <= 5f && !m_isLatchHeldOpen && !IsLatchHeldOpen)
+                if (Mathf.Abs(Mathf.DeltaAngle(0f, Hinge.transform.localEulerAngles.x)) <= 5f && !m_isLatchHeldOpen && !IsLatchHeldOpen)
                 {
                     ForceGunClosed();
                 }
@@ -513,7 +513,7 @@ namespace GarlaTro.Revolver.Schofield
                 }
                 else if (!shouldLatchBeOpen && m_isBreakOpen)
                 {
-                    if (Hinge != null && Hinge.transform.localEulerAngles.x <= 1f)                    
+                    if (Hinge != null && Mathf.DeltaAngle(0f, Hinge.transform.localEulerAngles.x) <= 1f)                    
                     {
                         BreakClose();
                         // Only trigger click effect when the latch button is released (not foregrip)
@@ -738,8 +738,8 @@ namespace GarlaTro.Revolver.Schofield
             bool usingForegrip = false;
             if (ForegripRef != null && ForegripRef.m_hand != null && ForegripRef.IsHeld)
             {
-                // Get foregrip velocity magnitude
-                float foregripVel = ForegripRef.m_hand.Input.VelLinearWorld.magnitude;
+                // Foregrip hand speed as degrees per second about the hinge, like Hinge.velocity
+                float foregripVel = ForegripRef.m_hand.Input.VelLinearWorld.magnitude / Vector3.Distance(ForegripRef.m_hand.Input.Pos, Hinge.transform.position) * Mathf.Rad2Deg;
                 // Use the minimum of the two velocities for more responsive snapping
                 if (foregripVel < barrelVelocity)
                 {
