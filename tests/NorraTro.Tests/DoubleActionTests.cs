@@ -10,7 +10,7 @@ namespace NorraTro.Tests
     public class DoubleActionTests : World
     {
         private const FireArmRoundType Type = (FireArmRoundType)45;
-        private static readonly Vector2 Down = new Vector2(0f, -1f), Left = new Vector2(-1f, 0f), Right = new Vector2(1f, 0f);
+        private static readonly Vector2 Up = new Vector2(0f, 1f), Down = new Vector2(0f, -1f), Left = new Vector2(-1f, 0f), Right = new Vector2(1f, 0f);
 
         private DoubleActionLoadingGateRevolver m_gun;
         private FVRFireArmChamber[] m_chambers;
@@ -169,7 +169,7 @@ namespace NorraTro.Tests
         {
             Gun(g => g.CanSpin = canSpin);
             Hand.Input.VelLinearLocal = Vector3.up * 2f;
-            Hand.Input.TouchpadAxes = new Vector2(0f, 1f);
+            Hand.Input.TouchpadAxes = Up;
             Hand.Input.TouchpadPressed = true;
             Seconds(0.2f);
             Assert.Equal(canSpin, Quaternion.Angle(m_gun.PoseSpinHolder.localRotation, Quaternion.identity) > 10f);

@@ -17,6 +17,7 @@ namespace GarlaTro.Revolver
         const float GhostTime = 0.4f;    // spawned round ignores the gun's colliders
         const float GhostDepenSpeed = 1f; // depenetration speed cap for spawned rounds
         const float SlideTime = 0.1f;    // seconds for the creep
+        const string ProxyName = "EjectingRoundProxy"; // in-flight proxies, left out of the measure
         public float Clearance = 0.003f; // extra travel beyond the measured stroke (m)
         public float ReleaseSpeed = 1f;  // m/s for the thrown (non-gravity) drop
 
@@ -296,7 +297,7 @@ namespace GarlaTro.Revolver
         static Transform CreateProxy(Transform cyl, Transform chamberT, Mesh mesh,
             Material mat, Vector3 worldScale)
         {
-            var go = new GameObject("EjectingRoundProxy");
+            var go = new GameObject(ProxyName);
             var t = go.transform;
             t.SetParent(cyl, false);
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
@@ -434,7 +435,7 @@ namespace GarlaTro.Revolver
                 if (filters[i].sharedMesh == null) continue;
                 if (!IsVisible(filters[i].GetComponent<Renderer>())) continue;
                 if (IsUnderChamber(chambers, filters[i].transform)) continue;
-                if (filters[i].name == "EjectingRoundProxy") continue; // a round still sliding out
+                if (filters[i].name == ProxyName) continue; // a round still sliding out
                 ProjectBounds(filters[i].sharedMesh.bounds, filters[i].transform.localToWorldMatrix,
                     origin, dir, ref gMin, ref gMax);
                 any = true;
