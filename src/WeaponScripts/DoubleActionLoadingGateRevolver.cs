@@ -150,8 +150,8 @@ namespace GarlaTro.Revolver.DoubleAction
         {
             get
             {
-                int num = m_curChamber - 1;
-                return (num >= 0) ? num : Cylinder.NumChambers - 1;
+                int prev = m_curChamber - 1;
+                return (prev >= 0) ? prev : Cylinder.NumChambers - 1;
             }
         }
 
@@ -160,8 +160,8 @@ namespace GarlaTro.Revolver.DoubleAction
         {
             get
             {
-                int num = m_curChamber - 2;
-                return (num >= 0) ? num : Cylinder.NumChambers + num;
+                int prev = m_curChamber - 2;
+                return (prev >= 0) ? prev : Cylinder.NumChambers + prev;
             }
         }
 
@@ -508,8 +508,8 @@ namespace GarlaTro.Revolver.DoubleAction
             hammerPos = Mathf.Max(hammerPos, m_hammerTranslate);
             m_translateLerp = snap ? hammerPos : Mathf.MoveTowards(m_translateLerp, hammerPos, Time.deltaTime * 20f);
 
-            float b = (!InvertCylinderTranslate) ? m_translateLerp : (1f - m_translateLerp);
-            Vector3 localPosition = Vector3.Lerp(CylinderBackPos, CylinderFrontPos, b);
+            float translate = (!InvertCylinderTranslate) ? m_translateLerp : (1f - m_translateLerp);
+            Vector3 localPosition = Vector3.Lerp(CylinderBackPos, CylinderFrontPos, translate);
             if (CylinderTranslateRelative)
             {
                 localPosition += m_cylinderRestPos;
@@ -576,9 +576,9 @@ namespace GarlaTro.Revolver.DoubleAction
 
             if (!m_hasTriggerCycled)
             {
-                bool flag = DoesFiringRecock && !(m_recockingState == FistVR.Revolver.RecockingState.None);
+                bool isRecocking = DoesFiringRecock && m_recockingState != FistVR.Revolver.RecockingState.None;
 
-                if (!flag && (m_curTriggerFloat >= 0.95f) && !m_hand.Input.TouchpadPressed)
+                if (!isRecocking && (m_curTriggerFloat >= 0.95f) && !m_hand.Input.TouchpadPressed)
                 {
                     if (!m_isStateToggled)
                     {
@@ -598,9 +598,7 @@ namespace GarlaTro.Revolver.DoubleAction
                 {
                     if (CanManuallyCockHammer)
                     {
-                        bool flag2 = DoesFiringRecock && !(m_recockingState == FistVR.Revolver.RecockingState.None);
-
-                        if (!IsAltHeld && !flag2 && !m_isStateToggled)
+                        if (!IsAltHeld && !isRecocking && !m_isStateToggled)
                         {
                             if (m_hand.IsInStreamlinedMode)
                             {
@@ -709,9 +707,9 @@ namespace GarlaTro.Revolver.DoubleAction
             {
                 chamberIndex = PrevChamber2;
             }
-            FVRFireArmChamber fVRFireArmChamber = Cylinder.Chambers[chamberIndex];
+            FVRFireArmChamber chamber = Cylinder.Chambers[chamberIndex];
             m_slide.Clearance = EjectClearance;
-            if (m_slide.Eject(Cylinder, fVRFireArmChamber)) PlayAudioEvent(FirearmAudioEventType.MagazineEjectRound, 1f);
+            if (m_slide.Eject(Cylinder, chamber)) PlayAudioEvent(FirearmAudioEventType.MagazineEjectRound, 1f);
         }
 
         public override void OnDestroy()
@@ -757,24 +755,24 @@ namespace GarlaTro.Revolver.DoubleAction
                 }
 
                 // Exactly one chamber accessible.
-                for (int chamberIndexIter = 0; chamberIndexIter < Cylinder.Chambers.Length; chamberIndexIter++)
+                for (int i = 0; i < Cylinder.Chambers.Length; i++)
                 {
-                    Cylinder.Chambers[chamberIndexIter].IsAccessible = chamberIndexIter == chamberIndex;
+                    Cylinder.Chambers[i].IsAccessible = i == chamberIndex;
                 }
-                int chamberIndex2 = (CurChamber + 1) % Cylinder.NumChambers;
+                int nextChamber = (CurChamber + 1) % Cylinder.NumChambers;
                 float mix = doesToggleStateHalfRotatesCylinder ? 0.5f : 0f;
                 m_curChamberLerp = mix;
                 m_tarChamberLerp = mix;
                 Cylinder.transform.localRotation = (mix > 0f)
-                    ? Quaternion.Slerp(GetCylinderRotation(CurChamber), GetCylinderRotation(chamberIndex2), mix)
+                    ? Quaternion.Slerp(GetCylinderRotation(CurChamber), GetCylinderRotation(nextChamber), mix)
                     : GetCylinderRotation(CurChamber);
             }
             else
             {
                 // Nothing is accessible while the gate is closed.
-                for (int chamberIndex2 = 0; chamberIndex2 < Cylinder.Chambers.Length; chamberIndex2++)
+                for (int i = 0; i < Cylinder.Chambers.Length; i++)
                 {
-                    Cylinder.Chambers[chamberIndex2].IsAccessible = false;
+                    Cylinder.Chambers[i].IsAccessible = false;
                 }
                 UpdateCylinderRelease();
             }
@@ -787,19 +785,19 @@ namespace GarlaTro.Revolver.DoubleAction
 
             if (m_isSpinning)
             {
-                Vector3 velLinearLocal2 = Vector3.zero;
+                Vector3 velLinearLocal = Vector3.zero;
                 if (m_hand != null)
                 {
-                    velLinearLocal2 = m_hand.Input.VelLinearLocal;
+                    velLinearLocal = m_hand.Input.VelLinearLocal;
                 }
-                float num = Mathf.Clamp(Vector3.Dot(velLinearLocal2.normalized, base.transform.up), 0f - velLinearLocal2.magnitude, velLinearLocal2.magnitude);
+                float dot = Mathf.Clamp(Vector3.Dot(velLinearLocal.normalized, base.transform.up), -velLinearLocal.magnitude, velLinearLocal.magnitude);
                 if (Mathf.Abs(xSpinVel) < 90f)
                 {
-                    xSpinVel += num * Time.deltaTime * 600f;
+                    xSpinVel += dot * Time.deltaTime * 600f;
                 }
-                else if (Mathf.Sign(num) == Mathf.Sign(xSpinVel))
+                else if (Mathf.Sign(dot) == Mathf.Sign(xSpinVel))
                 {
-                    xSpinVel += num * Time.deltaTime * 600f;
+                    xSpinVel += dot * Time.deltaTime * 600f;
                 }
                 if (Mathf.Abs(xSpinVel) < 90f)
                 {
@@ -871,17 +869,17 @@ namespace GarlaTro.Revolver.DoubleAction
 
         public override List<FireArmRoundClass> GetChamberRoundList()
         {
-            bool flag = false;
+            bool roundLoaded = false;
             List<FireArmRoundClass> list = new List<FireArmRoundClass>();
             for (int i = 0; i < Cylinder.Chambers.Length; i++)
             {
                 if (Cylinder.Chambers[i].IsFull)
                 {
                     list.Add(Cylinder.Chambers[i].GetRound().RoundClass);
-                    flag = true;
+                    roundLoaded = true;
                 }
             }
-            if (!flag)
+            if (!roundLoaded)
             {
                 return null;
             }
