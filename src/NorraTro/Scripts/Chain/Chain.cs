@@ -312,9 +312,9 @@ public class Chain : FVRFireArm
 		if (IsHeld && !m_isStateToggled && !m_isHammerCocked && !m_isHammerCocking && hand.OtherHand != null)
 		{
 			Vector3 velLinearWorld = hand.OtherHand.Input.VelLinearWorld;
-			float num = Vector3.Distance(hand.OtherHand.PalmTransform.position, HammerFanDir.position);
+			float palmDistance = Vector3.Distance(hand.OtherHand.PalmTransform.position, HammerFanDir.position);
 
-			if (num < 0.15f && Vector3.Angle(velLinearWorld, HammerFanDir.forward) < 60f && velLinearWorld.magnitude > 1f)
+			if (palmDistance < 0.15f && Vector3.Angle(velLinearWorld, HammerFanDir.forward) < 60f && velLinearWorld.magnitude > 1f)
 				CockHammer(10f);
 		}
 		
@@ -433,18 +433,18 @@ public class Chain : FVRFireArm
 
 		if (FChambers[CurChamber].Fire())
 		{
-            FVRFireArmChamber fvrfireArmChamber = FChambers[CurChamber];
-			Fire(fvrfireArmChamber, GetMuzzle(), true);
+            FVRFireArmChamber chamber = FChambers[CurChamber];
+			Fire(chamber, GetMuzzle(), true);
 			FireMuzzleSmoke();
 			bool twoHandStabilized = IsTwoHandStabilized();
-			bool model = AltGrip != null;
+			bool foregripStabilized = AltGrip != null;
 			bool shoulderStabilized = IsShoulderStabilized();
-			Recoil(twoHandStabilized, model, shoulderStabilized);
-			PlayAudioGunShot(fvrfireArmChamber.GetRound(), GM.CurrentPlayerBody.GetCurrentSoundEnvironment());
+			Recoil(twoHandStabilized, foregripStabilized, shoulderStabilized);
+			PlayAudioGunShot(chamber.GetRound(), GM.CurrentPlayerBody.GetCurrentSoundEnvironment());
 			if (GM.CurrentSceneSettings.IsAmmoInfinite || GM.CurrentPlayerBody.IsInfiniteAmmo)
 			{
-				fvrfireArmChamber.IsSpent = false;
-				fvrfireArmChamber.UpdateProxyDisplay();
+				chamber.IsSpent = false;
+				chamber.UpdateProxyDisplay();
 			}
 		}
 	}
@@ -455,11 +455,11 @@ public class Chain : FVRFireArm
 		{
 			for (int i = 0; i < FChambers.Count; i++)
 			{
-				int i1 = CurChamber;
-				int i2 = (CurChamber + 1) % ChainCylinder.NumChambers;
-				int i3 = (CurChamber + ChainCylinder.NumChambers - 1) % ChainCylinder.NumChambers;
+				int cur = CurChamber;
+				int prev = (CurChamber + 1) % ChainCylinder.NumChambers;
+				int next = (CurChamber + ChainCylinder.NumChambers - 1) % ChainCylinder.NumChambers;
 				
-				if (i == i1 || i == i2 || i == i3)
+				if (i == cur || i == prev || i == next)
 					FChambers[i].IsAccessible = false;
 				else
 					FChambers[i].IsAccessible = true;
@@ -467,10 +467,10 @@ public class Chain : FVRFireArm
 			
 			if (m_isStateToggled)
 			{
-				int i4 = (CurChamber + 1) % ChainCylinder.NumChambers;
+				int gateChamber = (CurChamber + 1) % ChainCylinder.NumChambers;
 				
-				if (i4 >= 0 && i4 < FChambers.Count)
-					FChambers[i4].IsAccessible = true;
+				if (gateChamber >= 0 && gateChamber < FChambers.Count)
+					FChambers[gateChamber].IsAccessible = true;
 			}
 		}
 		else
@@ -480,13 +480,13 @@ public class Chain : FVRFireArm
 			
 			if (m_isStateToggled)
 			{
-				int i5 = (CurChamber + 1) % ChainCylinder.NumChambers;
+				int gateChamber = (CurChamber + 1) % ChainCylinder.NumChambers;
 				if (IsAccessTwoChambersBack)
 				{
-					i5 = (CurChamber + 2) % ChainCylinder.NumChambers;
+					gateChamber = (CurChamber + 2) % ChainCylinder.NumChambers;
 				}
-				if (i5 >= 0 && i5 < FChambers.Count)
-					FChambers[i5].IsAccessible = true;
+				if (gateChamber >= 0 && gateChamber < FChambers.Count)
+					FChambers[gateChamber].IsAccessible = true;
 			}
 		}
 	}
