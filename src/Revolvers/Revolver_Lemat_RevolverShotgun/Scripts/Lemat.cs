@@ -792,12 +792,12 @@ namespace GarlaTro.Revolver.Lemat
                 if (CurrentMode == FireMode.Revolver && m_isGateOpen)
                     return;
 
-                Vector3 posDifference = m_hand.OtherHand.Input.VelLinearWorld;
+                Vector3 offhandVel = m_hand.OtherHand.Input.VelLinearWorld;
                 float otherHandDist = Vector3.Distance(m_hand.OtherHand.PalmTransform.position, HammerFanDir.position);
 
                 if (otherHandDist < FanDistance &&
-                    Vector3.Angle(posDifference, HammerFanDir.forward) < FanAngle &&
-                    posDifference.magnitude > FanVelocityThreshold)
+                    Vector3.Angle(offhandVel, HammerFanDir.forward) < FanAngle &&
+                    offhandVel.magnitude > FanVelocityThreshold)
                 {
                     if (CurrentMode == FireMode.Revolver)
                         CockHammerRevolver(10f);
@@ -827,8 +827,8 @@ namespace GarlaTro.Revolver.Lemat
                 m_isSpinning = spin;
                 if (m_isSpinning)
                 {
-                    Vector3 posDifference = m_hand.Input.VelLinearLocal;
-                    float accel = Vector3.Dot(posDifference.normalized, transform.up);
+                    Vector3 handVel = m_hand.Input.VelLinearLocal;
+                    float accel = Vector3.Dot(handVel.normalized, transform.up);
 
                     if (Mathf.Abs(xSpinVel) < 90f) xSpinVel += accel * Time.deltaTime * 600f;
                     else if (Mathf.Sign(accel) == Mathf.Sign(xSpinVel)) xSpinVel += accel * Time.deltaTime * 600f;

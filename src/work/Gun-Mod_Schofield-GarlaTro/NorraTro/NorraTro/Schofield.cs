@@ -340,10 +340,10 @@ namespace GarlaTro.Revolver.Schofield
                 FireMuzzleSmoke();
                 
                 bool isTwoHandStabilized = IsTwoHandStabilized();
-                bool hasShoulderStock = AltGrip != null;
+                bool isForegripStabilized = AltGrip != null;
                 bool isShoulderStabilized = IsShoulderStabilized();
                 
-                Recoil(isTwoHandStabilized, hasShoulderStock, isShoulderStabilized, null);
+                Recoil(isTwoHandStabilized, isForegripStabilized, isShoulderStabilized, null);
                 PlayAudioGunShot(chamber.GetRound(), GM.CurrentPlayerBody.GetCurrentSoundEnvironment());
 
                 if (GM.CurrentSceneSettings.IsAmmoInfinite || GM.CurrentPlayerBody.IsInfiniteAmmo)
