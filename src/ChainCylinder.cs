@@ -556,15 +556,15 @@ namespace GarlaTro.Revolver.ConversionChain
             // Pivot space -> root space.
             Quaternion pivotToRoot = Quaternion.Inverse(root.rotation) * pivot.rotation;
 
-            Vector3 gravityInPivot = root.InverseTransformDirection(gravity.normalized);
+            Vector3 gravityInRoot = root.InverseTransformDirection(gravity.normalized);
 
             // Hanging direction = Aim. Fall back to pivot -down if Aim is unset.
             Vector3 hang = Pendulum.Aim.sqrMagnitude > 1e-8f ? Pendulum.Aim.normalized : Vector3.down;
 
-            Vector3 hangInPivot = pivotToRoot * hang;                  // hang expressed in root space
+            Vector3 hangInRoot = pivotToRoot * hang;                  // hang expressed in root space
 
             // Keep only the component perpendicular to the hanging direction, so at rest along Aim this is ~0.
-            Vector3 sag = gravityInPivot - hangInPivot * Vector3.Dot(gravityInPivot, hangInPivot);
+            Vector3 sag = gravityInRoot - hangInRoot * Vector3.Dot(gravityInRoot, hangInRoot);
 
             // Respect the pendulum's own swing-plane limit; the sag should not escape it.
             if (Pendulum.LimitPlane0 || Pendulum.LimitPlane1)
@@ -598,27 +598,27 @@ namespace GarlaTro.Revolver.ConversionChain
             }
 
             // Find where the free run starts: the chain is a ring, so it is the first free link after a kinematic one
-            int firstKinematic = -1;
+            int firstFree = -1;
             for (int i = 0; i < NumChambers; i++)
             {
                 if (m_chainLinks[i].isKinematic && !m_chainLinks[(i + 1) % NumChambers].isKinematic)
                 {
-                    firstKinematic = (i + 1) % NumChambers;
+                    firstFree = (i + 1) % NumChambers;
                     break;
                 }
             }
 
-            if (firstKinematic >= 0)
+            if (firstFree >= 0)
             {
                 int freeCount = 0;
-                while (freeCount < NumChambers && !m_chainLinks[(firstKinematic + freeCount) % NumChambers].isKinematic)
+                while (freeCount < NumChambers && !m_chainLinks[(firstFree + freeCount) % NumChambers].isKinematic)
                     freeCount++;
 
                 for (int k = 0; k < freeCount; k++)
                 {
                     // Sine-shaped share: small next to the anchors, full in the middle of the free run.
                     float f = (k + 1f) / (freeCount + 1f);
-                    m_swingTarget[(firstKinematic + k) % NumChambers] = Mathf.Sin(Mathf.PI * f);
+                    m_swingTarget[(firstFree + k) % NumChambers] = Mathf.Sin(Mathf.PI * f);
                 }
             }
 
@@ -627,10 +627,10 @@ namespace GarlaTro.Revolver.ConversionChain
                 m_sag = Vector3.SmoothDamp(m_sag, gravitySag, ref m_sagVelocity,
                     Mathf.Max(GravitySagSmoothTime, 0.0001f), float.PositiveInfinity, deltaTime);
 
-            Vector3 pivotSpace = m_sag;
-            if (Pendulum.Initialized) pivotSpace += Pendulum.TipDisplacement * PendulumChainScale;
+            Vector3 rootOffset = m_sag;
+            if (Pendulum.Initialized) rootOffset += Pendulum.TipDisplacement * PendulumChainScale;
 
-            Vector3 swingOffset = root.TransformDirection(pivotSpace);
+            Vector3 swingOffset = root.TransformDirection(rootOffset);
 
             // How quickly each link's share of the swing moves towards its target
             float blendRate = deltaTime / Mathf.Max(AnchorBlendTime, 0.0001f);
@@ -883,8 +883,8 @@ namespace GarlaTro.Revolver.ConversionChain
 
                     // The collider's centre were the link sits with no motion, in local space.
                     Vector3 restLocal = baseLocalPos + baseLocalRot * Vector3.Scale(transform.localScale, m_restCenters[i]);
-                    Vector3 scratch = parent != null ? parent.TransformPoint(restLocal) : restLocal;
-                    Vector3 wanted = transform.InverseTransformPoint(scratch);
+                    Vector3 restWorld = parent != null ? parent.TransformPoint(restLocal) : restLocal;
+                    Vector3 wanted = transform.InverseTransformPoint(restWorld);
 
                     // Left alone when it is already there, so the gun does not chatter against its own colliders.
                     if ((wanted - m_lastCenters[i]).sqrMagnitude < 1e-12f) continue;

@@ -90,7 +90,7 @@ namespace GarlaTro.Revolver.ConversionChain
             }
 
             // offset of the bob from the pivot, and how far the root moved under it
-            Vector3 nodeVel = m_posAbs - nodePos;
+            Vector3 bobOffset = m_posAbs - nodePos;
             Vector3 rootMove = root.InverseTransformPoint( m_posGlobal ) - m_posAbs;
 
             if( rootMove.magnitude > TeleportResetDistance )
@@ -98,11 +98,11 @@ namespace GarlaTro.Revolver.ConversionChain
                 m_posAbs = nodePos + direction * length;
                 m_posGlobal = root.TransformPoint( m_posAbs );
                 m_vel = Vector3.zero;
-                nodeVel = m_posAbs - nodePos;
+                bobOffset = m_posAbs - nodePos;
                 rootMove = Vector3.zero;
             }
 
-            Vector3 next = nodeVel + Vector3.Scale( rootMove, ForceMovementMultiplier );
+            Vector3 next = bobOffset + Vector3.Scale( rootMove, ForceMovementMultiplier );
             if( next.sqrMagnitude < 1e-12f ) next = direction * length;
 
             Vector3 target = next.normalized;
@@ -155,7 +155,7 @@ namespace GarlaTro.Revolver.ConversionChain
 
             Quaternion invNode = Quaternion.Inverse( nodeQ );
             Vector3 dirNode = invNode * direction;
-            Vector3 norNode = invNode * velocity;
+            Vector3 velNode = invNode * velocity;
 
             Vector3 planeNormal = PlaneNormal.normalized;
 
@@ -165,7 +165,7 @@ namespace GarlaTro.Revolver.ConversionChain
                 if( dist0 <= 0f )
                 {
                     dirNode -= planeNormal * dist0;
-                    norNode -= planeNormal * Vector3.Dot( norNode, planeNormal );
+                    velNode -= planeNormal * Vector3.Dot( velNode, planeNormal );
                 }
             }
 
@@ -176,12 +176,12 @@ namespace GarlaTro.Revolver.ConversionChain
                 if( dist1 <= 0f )
                 {
                     dirNode -= opposite * dist1;
-                    norNode -= opposite * Vector3.Dot( norNode, opposite );
+                    velNode -= opposite * Vector3.Dot( velNode, opposite );
                 }
             }
 
             direction = nodeQ * dirNode;
-            velocity = nodeQ * norNode;
+            velocity = nodeQ * velNode;
         }
 
         private void ApplyCone( Vector3 target, ref Vector3 direction, ref Vector3 velocity )
