@@ -126,21 +126,20 @@ namespace GarlaTro.Revolver
             if (prefab == null) return false;
 
             Transform ct = chamber.transform;
-            Transform rt = cylinder;
             Vector3 dirW = forward ? ct.forward : -ct.forward;
             var er = new EjectingRound
             {
                 Prefab = prefab,
                 Spent = chamber.IsSpent,
-                StartLocal = rt.InverseTransformPoint(ct.position),
-                DirLocal = rt.InverseTransformVector(dirW),
+                StartLocal = cylinder.InverseTransformPoint(ct.position),
+                DirLocal = cylinder.InverseTransformVector(dirW),
                 Travelled = 0f,
                 Chamber = chamber
             };
 
             // Gun this round comes from; the released round ignores its colliders for GhostTime.
-            var selfGun = rt.GetComponentInParent<FVRPhysicalObject>();
-            er.GunRoot = selfGun != null ? selfGun.transform : rt.root;
+            var selfGun = cylinder.GetComponentInParent<FVRPhysicalObject>();
+            er.GunRoot = selfGun != null ? selfGun.transform : cylinder.root;
             er.Gravity = gravity;
             er.Speed = 0f;
 
@@ -177,7 +176,7 @@ namespace GarlaTro.Revolver
             }
 
             if (mesh != null)
-                er.Proxy = CreateProxy(rt, ct, mesh, mat, worldScale);
+                er.Proxy = CreateProxy(cylinder, ct, mesh, mat, worldScale);
 
             // Empty the chamber; the proxy stands in for the round while it travels.
             chamber.SetRound(null);
