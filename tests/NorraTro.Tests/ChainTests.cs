@@ -97,10 +97,10 @@ namespace NorraTro.Tests
 
         private static void Pendulum(ChainCylinder c) { c.WaggleMode = ChainCylinder.WaggleModeType.SinglePendulum; }
 
-        // ---- Jobs ----
+        // ---- Handling ----
 
         [Fact]
-        public void C1_CockMovesTheChainOneLinkAndTheTriggerFiresTheCurrentChamber()
+        public void CockMovesTheChainOneLinkAndTheTriggerFiresTheCurrentChamber()
         {
             Gun();
             Load(m_cyl.Chambers, Round());
@@ -125,7 +125,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void C1_FanningCocksOnlyWithASwipeAlongTheFanDirection()
+        public void FanningCocksOnlyWithASwipeAlongTheFanDirection()
         {
             Gun();
             Hand.Grab(m_gun);
@@ -142,7 +142,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void C1_TouchpadUpSpinsTheGunUntilLetGo()
+        public void TouchpadUpSpinsTheGunUntilLetGo()
         {
             Gun();
             Hand.Grab(m_gun);
@@ -164,7 +164,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void C2_GateTogglesAdvancesAndEjectsByTriggerAndRod()
+        public void GateTogglesAdvancesAndEjectsByTriggerAndRod()
         {
             Gun();
             Load(m_cyl.Chambers, Round(spent: true));
@@ -194,7 +194,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void C2_GravityEjectsASpentCaseAndKeepsALiveRound()
+        public void GravityEjectsASpentCaseAndKeepsALiveRound()
         {
             Gun();
             m_cyl.Chambers[0].SetRound(Round(spent: true));
@@ -216,7 +216,7 @@ namespace NorraTro.Tests
         [InlineData(false, false, 1, "1")]
         [InlineData(false, true, 2, "2")]
         [InlineData(true, false, 1, "1 2 3 4 5 6 7 8")]
-        public void C2_AccessibleChambersAndTheEjectedOneFollowTheSettings(bool all, bool twoBack, int ejected, string accessible)
+        public void AccessibleChambersAndTheEjectedOneFollowTheSettings(bool all, bool twoBack, int ejected, string accessible)
         {
             Gun();
             m_gun.AllChambersAccessible = all;
@@ -233,7 +233,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void C2_BarrelGripPassesItsHandsControlsOn()
+        public void BarrelGripPassesItsHandsControlsOn()
         {
             Gun();
             Load(m_cyl.Chambers, Round(spent: true));
@@ -252,7 +252,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void C3_MovingTheGunSwingsTheFreeLinksAsOnePendulumWithCollidersAtRest()
+        public void MovingTheGunSwingsTheFreeLinksAsOnePendulumWithCollidersAtRest()
         {
             Gun(Pendulum);
             Hand.Grab(m_gun);
@@ -265,7 +265,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void C4_ChamberRoundsAreSavedAndRestored()
+        public void ChamberRoundsAreSavedAndRestored()
         {
             Gun();
             Assert.Null(m_gun.GetChamberRoundList());

@@ -76,7 +76,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void D1_PullingThroughTurnsFiresAndAdvancesThenResets()
+        public void PullingThroughTurnsFiresAndAdvancesThenResets()
         {
             Gun();
             Load(m_chambers, RoundPrefab(Type));
@@ -100,7 +100,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void D2_GateOpensAdvancesAndEjectsByTriggerRodAndGravity()
+        public void GateOpensAdvancesAndEjectsByTriggerRodAndGravity()
         {
             Gun();
             Load(m_chambers, RoundPrefab(Type), spent: true);
@@ -147,7 +147,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void D3_ChambersAreSavedAndRestored()
+        public void ChambersAreSavedAndRestored()
         {
             Gun();
             m_chambers[0].SetRound(RoundPrefab(Type, (FireArmRoundClass)3));
@@ -176,7 +176,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void D1_FiringRecockRunsTheRecockingPieceAndTheCylinderTranslatesWithTheTrigger()
+        public void FiringRecockRunsTheRecockingPieceAndTheCylinderTranslatesWithTheTrigger()
         {
             Gun(g =>
             {

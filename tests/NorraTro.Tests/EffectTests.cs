@@ -32,7 +32,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E1_SpawnDuration_TurnsEmissionBackOnAndStopsAfterDelayPlusDuration()
+        public void SpawnDuration_TurnsEmissionBackOnAndStopsAfterDelayPlusDuration()
         {
             GameObject go = Make("Sparks");
             go.SetActive(false);
@@ -53,7 +53,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E2_AloneOrUnderAnotherSystemItSwitchesItselfOff_AndTheMainCameraGetsDepth()
+        public void AloneOrUnderAnotherSystemItSwitchesItselfOff_AndTheMainCameraGetsDepth()
         {
             GameObject camera = Make("Camera");
             camera.tag = "MainCamera";
@@ -82,7 +82,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E2_UnderAPlainRoot_ParksItParkDelayAfterDone_KeepingAtMostEight()
+        public void UnderAPlainRoot_ParksItParkDelayAfterDone_KeepingAtMostEight()
         {
             var roots = new GameObject[9];
             for (int i = 0; i < roots.Length; i++) roots[i] = Instance("Burst" + i);
@@ -95,7 +95,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E2_ReenablingAParkedInstanceUntracksIt()
+        public void ReenablingAParkedInstanceUntracksIt()
         {
             var roots = new GameObject[9];
             for (int i = 0; i < roots.Length; i++) roots[i] = Instance("Burst" + i, 2f, i < 8);
@@ -113,11 +113,11 @@ namespace NorraTro.Tests
             Assert.True(roots[1] != null);
         }
 
-        // The ribbon case, and a playing sound: either holds the parking back.
+        // A busy ribbon, or a playing sound: either holds the parking back.
         [Theory]
         [InlineData(true)]
         [InlineData(false)]
-        public void E2_ABusyRibbonOrPlayingSoundHoldsTheRootUntilDone(bool ribbon)
+        public void ABusyRibbonOrPlayingSoundHoldsTheRootUntilDone(bool ribbon)
         {
             GameObject root = Instance("Slash", 0.5f, false);
             GameObject holder = Make("Holder", root.transform);
@@ -142,7 +142,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E3_AutoDestruct_DestroysItsObjectOnceNoSystemLivesAndNoSourcePlays()
+        public void AutoDestruct_DestroysItsObjectOnceNoSystemLivesAndNoSourcePlays()
         {
             GameObject root = Make("Muzzle");
             root.SetActive(false);
@@ -161,7 +161,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E4_AudioStop_StartsTheLoopAndStopsItAfterDelayPlusDuration()
+        public void AudioStop_StartsTheLoopAndStopsItAfterDelayPlusDuration()
         {
             GameObject go = Make("Hum");
             go.SetActive(false);
@@ -180,7 +180,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E5_Erosion_BurnsOverTimeHidesWhenGoneAndRestores()
+        public void Erosion_BurnsOverTimeHidesWhenGoneAndRestores()
         {
             GameObject go = Make("Husk");
             AddMesh(Make("Body", go.transform), Vector3.one);
@@ -207,7 +207,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E6_DecalLayFlat_FacesStraightUpKeepingItsYaw()
+        public void DecalLayFlat_FacesStraightUpKeepingItsYaw()
         {
             GameObject go = Make("Decal");
             go.SetActive(false);
@@ -221,7 +221,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E7_RandomActivation_GroupSharesOneRollEachInItsWindow()
+        public void RandomActivation_GroupSharesOneRollEachInItsWindow()
         {
             bool sawFirst = false, sawSecond = false;
             for (int seed = 1; seed <= 20; seed++)
@@ -246,7 +246,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E8_BloodBond_RenamesItselfAndItsColliderObjects()
+        public void BloodBond_RenamesItselfAndItsColliderObjects()
         {
             GameObject root = Make("CashStack");
             root.SetActive(false);
@@ -262,7 +262,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void E9_CooldownSound_PlaysAfterTheThresholdOfShotsInARow()
+        public void CooldownSound_PlaysAfterTheThresholdOfShotsInARow()
         {
             GameObject root = Make("LAR");
             root.SetActive(false);

@@ -96,7 +96,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void L1_RevolverMode_CocksFiresOpensGateAdvancesAndEjects()
+        public void RevolverMode_CocksFiresOpensGateAdvancesAndEjects()
         {
             Build();
             Load(gun.Cylinder.Chambers, round);
@@ -128,7 +128,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void L2_ShotgunMode_TogglesFiresWithItsProfileAndTogglesBack()
+        public void ShotgunMode_TogglesFiresWithItsProfileAndTogglesBack()
         {
             Build();
             gun.ShotgunChamber.SetRound(shell);
@@ -151,7 +151,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void L3_Break_LatchOpensOnFreshHinge_PopsSpentShellPastLimit_ClosingWelds()
+        public void Break_LatchOpensOnFreshHinge_PopsSpentShellPastLimit_ClosingWelds()
         {
             Build();
             gun.ShotgunChamber.SetRound(shell);
@@ -192,7 +192,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void L4_QuickbeltFilter_NarrowsChambersToTheHoveredRoundAndBringsThemBack()
+        public void QuickbeltFilter_NarrowsChambersToTheHoveredRoundAndBringsThemBack()
         {
             Build();
             OtherHand.CurrentHoveredQuickbeltSlot = Make("Slot").AddComponent<FVRQuickBeltSlot>();
@@ -208,7 +208,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void L5_Foregrip_RegistersReportsItsLatchAndFollowsTheRemadeHinge()
+        public void Foregrip_RegistersReportsItsLatchAndFollowsTheRemadeHinge()
         {
             Build();
             Assert.Same(grip, gun.ForegripRef);

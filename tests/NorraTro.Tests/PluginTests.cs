@@ -9,7 +9,7 @@ namespace NorraTro.Tests
     public class PluginTests : World
     {
         [Fact]
-        public void P1_AddingThePluginRegistersItsFolderWithOtherLoader()
+        public void AddingThePluginRegistersItsFolderWithOtherLoader()
         {
             OtherLoader.OtherLoader.DirectLoads.Clear();
 

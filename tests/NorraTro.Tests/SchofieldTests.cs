@@ -123,7 +123,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void F1_CockFireClickFanAndSpin()
+        public void CockFireClickFanAndSpin()
         {
             Build();
             LoadAll();
@@ -166,7 +166,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void F2_BreakOpenEjectsAndClosesWelded()
+        public void BreakOpenEjectsAndClosesWelded()
         {
             Build();
             LoadAll();
@@ -196,7 +196,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void F3_ForegripOpensSpringsAndRestores()
+        public void ForegripOpensSpringsAndRestores()
         {
             Build();
             Assert.Same(m_grip, m_gun.ForegripRef);
@@ -224,7 +224,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void F4_HardHitFiresLoadedUncockedChamberWithoutTransferBar()
+        public void HardHitFiresLoadedUncockedChamberWithoutTransferBar()
         {
             Build(transferBar: false);
             LoadAll();

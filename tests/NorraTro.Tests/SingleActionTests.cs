@@ -46,7 +46,7 @@ namespace NorraTro.Tests
         [Theory]
         [InlineData(false, 5)]
         [InlineData(true, 4)]
-        public void S1_GateOpenTriggerSlidesTheAccessibleRoundOut(bool twoBack, int accessible)
+        public void GateOpenTriggerSlidesTheAccessibleRoundOut(bool twoBack, int accessible)
         {
             var gun = Saa<SingleActionRevolverModded>();
             gun.IsAccessTwoChambersBack = twoBack;
@@ -66,7 +66,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void S2_EjectorRodEjectsTheAccessibleRound()
+        public void EjectorRodEjectsTheAccessibleRound()
         {
             var gun = Saa<SingleActionRevolverModded>();
             gun.ToggleState();
@@ -78,7 +78,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void S3_GravityDropsASpentCaseAndKeepsALiveRound()
+        public void GravityDropsASpentCaseAndKeepsALiveRound()
         {
             var gun = Saa<SingleActionRevolverModded>();
             Ch(0).SetRound(m_round); // live
@@ -96,7 +96,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void S4_GateOpenOffsetTurnsTheCylinderOnlyWhileOpen()
+        public void GateOpenOffsetTurnsTheCylinderOnlyWhileOpen()
         {
             var gun = Saa<SingleActionRevolverModded>();
             gun.UseGateOpenOffset = true;
@@ -116,7 +116,7 @@ namespace NorraTro.Tests
         }
 
         [Fact]
-        public void S5_BarrelGripHoldsTheRevolverAndWorksTheGate()
+        public void BarrelGripHoldsTheRevolverAndWorksTheGate()
         {
             var gun = Saa<SingleActionRevolverModded>();
             Hand.Grab(m_grip);
@@ -148,7 +148,7 @@ namespace NorraTro.Tests
         [InlineData(SingleActionCylinderAxis.RotationAxis.X, 1f, 0f, 0f)]
         [InlineData(SingleActionCylinderAxis.RotationAxis.Y, 0f, 1f, 0f)]
         [InlineData(SingleActionCylinderAxis.RotationAxis.Z, 0f, 0f, 1f)]
-        public void S6_CylinderAxisTurnsTheCylinderAboutTheChosenAxis(SingleActionCylinderAxis.RotationAxis axis, float x, float y, float z)
+        public void CylinderAxisTurnsTheCylinderAboutTheChosenAxis(SingleActionCylinderAxis.RotationAxis axis, float x, float y, float z)
         {
             var gun = Saa<SingleActionCylinderAxis>();
             gun.cylinderRotationAxis = axis;
